@@ -375,9 +375,10 @@ namespace CalreVio
                                             switch (_ch.FSK_DataCntr)
                                             {
                                                 case 0x02:
-                                                    // Layout 1 prints from byte 11 while the count stays
-                                                    // below 9 + NumLength. For example, NumLength 12
-                                                    // prints bytes 11 through 20.
+                                                    // Layout 1 stores the length byte, which counts the
+                                                    // 8 date bytes and the number, and prints from byte
+                                                    // 11 while the count stays below 3 + NumLength. For
+                                                    // example, NumLength 18 prints bytes 11 through 20.
                                                     _ch.NumLength = _ch.FSKData;
                                                     break;
                                                 case 0x03:
@@ -391,7 +392,7 @@ namespace CalreVio
                                                     PrintFSKDateTime(_ch.FSKData);
                                                     break;
                                                 default:
-                                                    if (_ch.FSK_DataCntr > 0x0a && _ch.FSK_DataCntr < (0x0a + _ch.NumLength - 1))
+                                                    if (_ch.FSK_DataCntr > 0x0a && _ch.FSK_DataCntr < (0x03 + _ch.NumLength))
                                                         PrintFSK(_ch.FSKData);
                                                     break;
                                             }

@@ -118,4 +118,10 @@ public class FskDetectionTests
         Assert.Equal("", Decode(Burst(other)));
         Assert.Equal("5*#7", Decode(Burst(Message(true, "5\u0001\u00807"))));
     }
+
+    [Fact]
+    public void SdmfReturnsNumberAlone()
+    {
+        Assert.Equal("2125550199", Decode(Burst(Message(false, "2125550199"))));
+    }
 }
