@@ -750,7 +750,8 @@ namespace CalreVio
                 // While hunting for the alternating preamble, a baud that is unclassified or
                 // repeats the last one counts as a slip. More than 10 slips abandon the attempt.
                 // The bit code is shifted down one step and the baud is reported as not ready, so
-                // the caller sees no baud this time.
+                // the caller sees no baud this time. The next sample is read in the same slot, so
+                // the baud frame slides one sample later against the signal.
                 if (_ch.FSK_State == FskMarkSpaceState_)
                 {
                     if (_ch.CurrentBaud == None_) LocalNewBaudBool = 1;
@@ -769,6 +770,7 @@ namespace CalreVio
                         _ch.ExtractedData >>= 2;
                         _ch.CurrentBaud = None_;
                         LocalBool = 0;
+                        _ch.Fsk_Twenty--;
                     }
                 }
             }

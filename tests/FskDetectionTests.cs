@@ -124,4 +124,10 @@ public class FskDetectionTests
     {
         Assert.Equal("2125550199", Decode(Burst(Message(false, "2125550199"))));
     }
+
+    [Fact]
+    public void PreambleSlipsMoveBaudFrame()
+    {
+        Assert.Equal("5551234567", Decode(Burst(Message(true, "5551234567"), shift: 2)));
+    }
 }
