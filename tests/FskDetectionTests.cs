@@ -10,8 +10,9 @@ public class FskDetectionTests
 {
     // A Bell 202 burst: 300 alternating bits from 0, 180 marks, each byte as a start bit, 8 bits
     // LSB first and a stop bit, four marks; 400 zero samples before and 800 after. Sample i
-    // carries bit floor((i + shift) * 1200 / 8000), a phase-continuous sine of peak 3000.
-    static short[] Burst(byte[] message, int shift = 0, double startPhase = 0)
+    // carries bit floor((i + shift) * 1200 / 8000), a phase-continuous sine of peak 3000
+    // from phase 0.
+    static short[] Burst(byte[] message, int shift = 0)
     {
         var bits = Enumerable.Range(0, 300).Select(i => i & 1).Concat(Enumerable.Repeat(1, 180)).ToList();
         foreach (byte b in message)
@@ -22,7 +23,7 @@ public class FskDetectionTests
         }
         bits.AddRange(Enumerable.Repeat(1, 4));
         var samples = new List<short>(new short[400]);
-        double phase = startPhase;
+        double phase = 0;
         for (int i = 0; (i + shift) * 1200 / 8000 < bits.Count; i++)
         {
             phase += 2 * Math.PI * (bits[(i + shift) * 1200 / 8000] == 1 ? 1200 : 2200) / 8000;
