@@ -699,7 +699,7 @@ namespace CalreVio
                         break;
 
                     case 346:
-                        if (_ch.Diff_2 / _ch.Diff_1 > 0) _ch.CurrentBaud = Space_;
+                        if (_ch.Diff_1 != 0 && _ch.Diff_2 / _ch.Diff_1 > 0) _ch.CurrentBaud = Space_;
                         else _ch.CurrentBaud = Mark_;
                         break;
 

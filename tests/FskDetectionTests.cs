@@ -92,6 +92,11 @@ public class FskDetectionTests
     public void DetectSamplesDecodesBuffer()
     {
         Assert.Equal("5551234567", Decode(Mdmf));
+        // A louder burst with one sample repeated makes a flat step of 0 that a preamble slip
+        // hands to the classifier as its first step.
+        short[] held = Burst(Message(true, "5551234567"), shift: 1).Select(s => (short)(s * 2)).ToArray();
+        held[456] = held[455];
+        Assert.Equal("5551234567", Decode(held));
     }
 
     [Fact]
