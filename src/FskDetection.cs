@@ -96,7 +96,7 @@ namespace CalreVio
             }
             long fileSize = b.Length;
             if (fileSize <= 0) return false;
-            if (fileSize > (long)536870912) return false; // 512 MB cap
+            if (fileSize > 536870912) return false; // 512 MB cap
 
             // RIFF/WAV detection: bytes 'R','I','F','F' at 0..3 and 'W','A','V','E' at 8..11
             bool isWav = fileSize >= 12 &&
