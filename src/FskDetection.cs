@@ -200,12 +200,12 @@ namespace CalreVio
 
         private void FSKPh2StateProcess()
         {
-            int LocalState = 0;
+            int LocalBaudReady = 0;
 
             _ch.Start_DebugCntr++;
             _ch.FSK_State_DebugCntr++;
 
-            LocalState = FSKPh3BaudFunc();
+            LocalBaudReady = FSKPh3BaudFunc();
 
             switch (_ch.FSK_State)
             {
@@ -222,7 +222,7 @@ namespace CalreVio
                     break;
 
                 case FskMarkSpaceState_:
-                    if (LocalState != 0)
+                    if (LocalBaudReady != 0)
                     {
                         // If no alternating preamble is found within 5000 samples, decoding stops
                         // until the line goes quiet.
@@ -254,7 +254,7 @@ namespace CalreVio
                     break;
 
                 case Fsk_Wait_for_SequenceMarkState_:
-                    if (LocalState != 0)
+                    if (LocalBaudReady != 0)
                     {
                         if (_ch.CurrentBaud == Mark_)
                         {
@@ -274,7 +274,7 @@ namespace CalreVio
                     break;
 
                 case FskSequenceMarkState_:
-                    if (LocalState != 0)
+                    if (LocalBaudReady != 0)
                     {
                         if (_ch.FSK_State_Cntr > 8000) _ch.FSK_State = Wait_for_SilenceState_;
                         else
@@ -290,7 +290,7 @@ namespace CalreVio
                     break;
 
                 case FskCollectDataWaitForStartBitState_:
-                    if (LocalState != 0)
+                    if (LocalBaudReady != 0)
                     {
                         // The Space baud here is the start bit. Data collection begins with the
                         // weight 1, so the first data bit is the least significant.
@@ -307,7 +307,7 @@ namespace CalreVio
                     break;
 
                 case FskCollectDataState_:
-                    if (LocalState != 0)
+                    if (LocalBaudReady != 0)
                     {
                         // FSK_GeneralCounter walks through the weights 1, 2, 4 ... 128 for the
                         // eight data bits, adding the weight when the baud is Mark. At the weight
@@ -422,8 +422,8 @@ namespace CalreVio
 
         private int FSKPh3BaudFunc()
         {
-            int LocalBool = 0;
-            int LocalNewBaudBool = 0;
+            int LocalBaudReady = 0;
+            int LocalSlip = 0;
 
             int LocalDiff = _currentSample - _ch.LastSample;
             int LocalAbsDiff = LocalDiff < 0 ? -LocalDiff : LocalDiff;
@@ -573,11 +573,11 @@ namespace CalreVio
                     // LastBaud is copied before the switch below reclassifies, so during
                     // classification it holds the previous baud's result.
                     _ch.LastBaud = _ch.CurrentBaud;
-                    LocalBool = 1;
+                    LocalBaudReady = 1;
                     break;
             }
 
-            if (LocalBool != 0)
+            if (LocalBaudReady != 0)
             {
                 switch (_ch.ExtractedData)
                 {
@@ -754,22 +754,22 @@ namespace CalreVio
                 // the baud frame slides one sample later against the signal.
                 if (_ch.FSK_State == FskMarkSpaceState_)
                 {
-                    if (_ch.CurrentBaud == None_) LocalNewBaudBool = 1;
+                    if (_ch.CurrentBaud == None_) LocalSlip = 1;
                     else
                     {
-                        if (_ch.CurrentBaud == _ch.LastBaud) LocalNewBaudBool = 1;
+                        if (_ch.CurrentBaud == _ch.LastBaud) LocalSlip = 1;
                     }
                 }
 
                 if (_ch.FSK_State == FskMarkSpaceState_)
                 {
-                    if (LocalNewBaudBool == 1)
+                    if (LocalSlip == 1)
                     {
                         _ch.FSK_Sync_Cntr++;
                         if (_ch.FSK_Sync_Cntr > 10) _ch.FSK_State = Wait_for_SilenceState_;
                         _ch.ExtractedData >>= 2;
                         _ch.CurrentBaud = None_;
-                        LocalBool = 0;
+                        LocalBaudReady = 0;
                         _ch.Fsk_Twenty--;
                     }
                 }
@@ -778,7 +778,7 @@ namespace CalreVio
             _ch.Fsk_Twenty++;
             if (_ch.Fsk_Twenty > 20) _ch.Fsk_Twenty = 1;
 
-            return LocalBool;
+            return LocalBaudReady;
         }
 
         private void ProcessSample(int s)
